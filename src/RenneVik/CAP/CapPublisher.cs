@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Reflection;
 using Furion;
-using Furion.Localization;
 using System.Text.Json;
 using System.Security.Claims;
 using Microsoft.Net.Http.Headers;
@@ -468,7 +467,7 @@ public class CapPublisher : ICapPublisher, DotNetCore.CAP.ICapPublisher
 
     private static long? TracingBefore(Message message)
     {
-        if (s_diagnosticListener.IsEnabled(CapDiagnosticListenerExtensions.WritePublishMessageStoreBefore))
+        if (s_diagnosticListener.IsEnabled(CapDiagnosticListenerNames.BeforePublishMessageStore))
         {
             var eventData = new CapEventDataPubStore
             {
@@ -476,7 +475,7 @@ public class CapPublisher : ICapPublisher, DotNetCore.CAP.ICapPublisher
                 Operation = message.GetName(),
                 Message = message
             };
-            s_diagnosticListener.Write(CapDiagnosticListenerExtensions.WritePublishMessageStoreBefore, eventData);
+            s_diagnosticListener.Write(CapDiagnosticListenerNames.BeforePublishMessageStore, eventData);
 
             // This start time is what ElapsedTimeMs is measured from in the after and error
             // events.
@@ -487,7 +486,7 @@ public class CapPublisher : ICapPublisher, DotNetCore.CAP.ICapPublisher
 
     private static void TracingAfter(long? tracingTimestamp, Message message)
     {
-        if (tracingTimestamp != null && s_diagnosticListener.IsEnabled(CapDiagnosticListenerExtensions.WritePublishMessageStoreAfter))
+        if (tracingTimestamp != null && s_diagnosticListener.IsEnabled(CapDiagnosticListenerNames.AfterPublishMessageStore))
         {
             var now = DateTimeOffset.UtcNow;
             var eventData = new CapEventDataPubStore()
@@ -497,13 +496,13 @@ public class CapPublisher : ICapPublisher, DotNetCore.CAP.ICapPublisher
                 Message = message,
                 ElapsedTimeMs = now.ToUnixTimeMilliseconds() - tracingTimestamp.Value
             };
-            s_diagnosticListener.Write(CapDiagnosticListenerExtensions.WritePublishMessageStoreAfter, eventData);
+            s_diagnosticListener.Write(CapDiagnosticListenerNames.AfterPublishMessageStore, eventData);
         }
     }
 
     private static void TracingError(long? tracingTimestamp, Message message, Exception ex)
     {
-        if (tracingTimestamp != null && s_diagnosticListener.IsEnabled(CapDiagnosticListenerExtensions.WritePublishMessageStoreError))
+        if (tracingTimestamp != null && s_diagnosticListener.IsEnabled(CapDiagnosticListenerNames.ErrorPublishMessageStore))
         {
             var now = DateTimeOffset.UtcNow;
             var eventData = new CapEventDataPubStore()
@@ -514,7 +513,7 @@ public class CapPublisher : ICapPublisher, DotNetCore.CAP.ICapPublisher
                 ElapsedTimeMs = now.ToUnixTimeMilliseconds() - tracingTimestamp.Value,
                 Exception = ex
             };
-            s_diagnosticListener.Write(CapDiagnosticListenerExtensions.WritePublishMessageStoreError, eventData);
+            s_diagnosticListener.Write(CapDiagnosticListenerNames.ErrorPublishMessageStore, eventData);
         }
     }
 
