@@ -1,8 +1,12 @@
 using DotNetCore.CAP;
 using DotNetCore.CAP.Internal;
+using DotNetCore.CAP.Transport;
 using System.Data.Common;
+using Npgsql;
 
 using RenneVik.CAP;
+using RenneVik.CAP.Filter;
+using RenneVik.CAP.Options;
 using RenneVik.CAP.RabbitMQ;
 using RenneVik.DataAccess.SqlSugar;
 using RenneVik.DataAccess.SqlSugar.Configuration;
@@ -49,4 +53,37 @@ public static class ServiceCollectionExtensions
         return services;
     }
     #endregion
+
+    /// <summary>
+    /// 注册 CAP：PostgreSQL 存储、RabbitMQ 传输、工作单元过滤器、作用域数据库连接与 <see cref="CapPublisher"/>
+    /// </summary>
+    /// <param name="services"></param>
+    /// <param name="namespace">服务命名空间，决定订阅组与交换器名称</param>
+    /// <param name="rabbitMQSettings">RabbitMQ 配置</param>
+    /// <param name="databaseSettings">数据库配置</param>
+    /// <returns>CapBuilder</returns>
+    public static CapBuilder AddCapEventBus(this IServiceCollection services, string @namespace, RabbitMQSettings rabbitMQSettings, DatabaseSettings databaseSettings)
+    {
+        if (string.IsNullOrWhiteSpace(rabbitMQSettings.ExchangeName) || rabbitMQSettings.ExchangeName == RabbitMQOptions.DefaultExchangeName)
+        {
+            rabbitMQSettings.ExchangeName = capExchangePrefix + @namespace;
+        }
+        services.AddHttpContextAccessor();
+        services.AddScoped<DbConnection>(_ => new NpgsqlConnection(databaseSettings.ConnectionString));
+        services.AddSingleton<RabbitMQOptions>(rabbitMQSettings);
+        services.AddSingleton(new CapMessageQueueMakerService("RabbitMQ"));
+        services.AddSingleton<ITransport, RabbitMQTransport>();
+        services.AddSingleton<IConsumerClientFactory, RabbitMQConsumerClientFactory>();
+        var builder = services.AddCap(options =>
+        {
+            options.DefaultGroupName = capGroupPrefix + @namespace;
+            options.UsePostgreSql(databaseSettings.ConnectionString);
+        }).AddSubscribeFilter<UnitOfWorkFilter>();
+        // The ambient transaction lives on the publisher instance, so both interfaces get the same one.
+        services.RemoveImplementation(nameof(CapPublisher));
+        services.AddSingleton<CapPublisher>();
+        services.AddSingleton<RenneVik.CAP.ICapPublisher>(provider => provider.GetRequiredService<CapPublisher>());
+        services.AddSingleton<DotNetCore.CAP.ICapPublisher>(provider => provider.GetRequiredService<CapPublisher>());
+        return builder;
+    }
 }

@@ -1,3 +1,5 @@
+using RabbitMQ.Client;
+
 namespace RenneVik.CAP.RabbitMQ
 {
     /// <summary>
@@ -44,5 +46,21 @@ namespace RenneVik.CAP.RabbitMQ
         /// 队列参数
         /// </summary>
         public QueueArgumentsOptions QueueArguments { get; set; } = new QueueArgumentsOptions();
+
+        /// <summary>
+        /// 按配置建立连接
+        /// </summary>
+        internal Task<IConnection> CreateConnectionAsync()
+        {
+            var factory = new ConnectionFactory
+            {
+                HostName = HostName,
+                Port = Port > 0 ? Port : AmqpTcpEndpoint.UseDefaultPort,
+                UserName = UserName,
+                Password = Password,
+                VirtualHost = VirtualHost
+            };
+            return factory.CreateConnectionAsync();
+        }
     }
 }
