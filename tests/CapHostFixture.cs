@@ -28,9 +28,17 @@ namespace RenneVik.CAP.Tests
             builder.Services.Configure<CapOptions>(options => options.TopicNamePrefix = "t");
             builder.Services.AddSingleton(this);
             builder.Services.AddTransient<TestSubscriber>();
+            builder.Services.AddTransient<UnitOfWorkSubscriber>();
             Host = builder.Build();
             Furion.App.RootServices = Host.Services;
+            await ScalarAsync("create table if not exists uow_rows (id text primary key)");
             await Host.StartAsync();
+            // CAP starts its consumers in the background; until both groups' queues are bound, a message can be lost.
+            for (var deadline = DateTime.Now.AddSeconds(60); !(Received.ContainsKey("default:probe") && Received.ContainsKey(TestSubscriber.DirectGroup + ":probe")); await Task.Delay(500))
+            {
+                Assert.True(DateTime.Now < deadline, "CAP did not start");
+                await Get<ICapPublisher>().PublishAsync("test.direct", "probe");
+            }
         }
 
         public async Task DisposeAsync()
@@ -54,11 +62,15 @@ namespace RenneVik.CAP.Tests
             throw new TimeoutException(key + " did not arrive");
         }
 
-        public static async Task<long> ScalarAsync(string sql, string parameter)
+        public static async Task<long> ScalarAsync(string sql, string? parameter = null)
         {
             await using var connection = new NpgsqlConnection(ConnectionString);
             await connection.OpenAsync();
-            await using var command = new NpgsqlCommand(sql, connection) { Parameters = { new NpgsqlParameter { Value = parameter } } };
+            await using var command = new NpgsqlCommand(sql, connection);
+            if (parameter is not null)
+            {
+                command.Parameters.Add(new NpgsqlParameter { Value = parameter });
+            }
             return Convert.ToInt64(await command.ExecuteScalarAsync());
         }
     }

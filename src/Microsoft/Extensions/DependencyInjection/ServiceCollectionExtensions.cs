@@ -84,6 +84,10 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<CapPublisher>();
         services.AddSingleton<RenneVik.CAP.ICapPublisher>(provider => provider.GetRequiredService<CapPublisher>());
         services.AddSingleton<DotNetCore.CAP.ICapPublisher>(provider => provider.GetRequiredService<CapPublisher>());
+        services.AddSingleton<SubscribeContext>();
+        services.AddSingleton<ISubscribeContext>(provider => provider.GetRequiredService<SubscribeContext>());
+        services.RemoveImplementation(nameof(SubscribeInvoker));
+        services.AddSingleton<ISubscribeInvoker, CapSubscribeInvoker>();
         return builder;
     }
 }
