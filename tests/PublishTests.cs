@@ -61,7 +61,8 @@ namespace RenneVik.CAP.Tests
             Assert.False(now.Headers.ContainsKey(Headers.DelayTime));
             Assert.False(_fixture.Received.ContainsKey("default:" + id));
             await _fixture.WaitAsync("default:" + id);
-            Assert.True(stopwatch.Elapsed >= TimeSpan.FromSeconds(3));
+            // CAP's scheduler releases a message when it is due within 50 ms.
+            Assert.True(stopwatch.Elapsed >= TimeSpan.FromMilliseconds(2950), stopwatch.Elapsed.ToString());
         }
 
         [Fact]
