@@ -33,11 +33,15 @@ namespace RenneVik.CAP.Tests
             Furion.App.RootServices = Host.Services;
             await ScalarAsync("create table if not exists uow_rows (id text primary key)");
             await Host.StartAsync();
-            // CAP starts its consumers in the background; until both groups' queues are bound, a message can be lost.
+            // CAP creates its tables and starts its consumers in the background; until both groups' queues
+            // are bound, a message can be lost.
             for (var deadline = DateTime.Now.AddSeconds(60); !(Received.ContainsKey("default:probe") && Received.ContainsKey(TestSubscriber.DirectGroup + ":probe")); await Task.Delay(500))
             {
                 Assert.True(DateTime.Now < deadline, "CAP did not start");
-                await Get<ICapPublisher>().PublishAsync("test.direct", "probe");
+                if (Get<IBootstrapper>().IsStarted)
+                {
+                    await Get<ICapPublisher>().PublishAsync("test.direct", "probe");
+                }
             }
         }
 
