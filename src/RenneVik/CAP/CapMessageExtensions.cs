@@ -12,7 +12,15 @@ namespace RenneVik.CAP
         /// </summary>
         public static string? GetQueue(this Message message)
         {
-            return message.Headers.TryGetValue("cap-msg-queue", out var queue) ? queue : null;
+            return message.Headers.GetQueue();
+        }
+
+        /// <summary>
+        /// 消息头中的目标队列（cap-msg-queue），没有时为 null
+        /// </summary>
+        public static string? GetQueue(this IDictionary<string, string?> headers)
+        {
+            return headers.TryGetValue("cap-msg-queue", out var queue) ? queue : null;
         }
     }
 }

@@ -28,7 +28,7 @@ namespace RenneVik.CAP.RabbitMQ
         }
 
         /// <inheritdoc/>
-        public BrokerAddress BrokerAddress => new BrokerAddress("RabbitMQ", $"{_options.HostName}:{_options.Port}");
+        public BrokerAddress BrokerAddress => _options.BrokerAddress;
 
         /// <inheritdoc/>
         public Func<TransportMessage, object?, Task>? OnMessageCallback { get; set; }

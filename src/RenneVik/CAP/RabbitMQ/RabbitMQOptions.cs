@@ -1,3 +1,4 @@
+using DotNetCore.CAP.Transport;
 using RabbitMQ.Client;
 
 namespace RenneVik.CAP.RabbitMQ
@@ -46,6 +47,11 @@ namespace RenneVik.CAP.RabbitMQ
         /// 队列参数
         /// </summary>
         public QueueArgumentsOptions QueueArguments { get; set; } = new QueueArgumentsOptions();
+
+        /// <summary>
+        /// 代理地址
+        /// </summary>
+        internal BrokerAddress BrokerAddress => new BrokerAddress("RabbitMQ", $"{HostName}:{Port}");
 
         /// <summary>
         /// 按配置建立连接

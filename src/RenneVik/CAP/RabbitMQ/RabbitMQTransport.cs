@@ -25,7 +25,7 @@ namespace RenneVik.CAP.RabbitMQ
         }
 
         /// <inheritdoc/>
-        public BrokerAddress BrokerAddress => new BrokerAddress("RabbitMQ", $"{_options.HostName}:{_options.Port}");
+        public BrokerAddress BrokerAddress => _options.BrokerAddress;
 
         /// <inheritdoc/>
         public async Task<OperateResult> SendAsync(TransportMessage message)
@@ -46,7 +46,7 @@ namespace RenneVik.CAP.RabbitMQ
                     Headers = message.Headers.ToDictionary(it => it.Key, it => (object?)it.Value)
                 };
                 // The default exchange ("") routes by queue name.
-                var queue = message.Headers.TryGetValue("cap-msg-queue", out var value) ? value : null;
+                var queue = message.Headers.GetQueue();
                 var (exchange, routingKey) = string.IsNullOrWhiteSpace(queue) ? (_options.ExchangeName, message.GetName()) : (string.Empty, queue);
                 await _channel.BasicPublishAsync(exchange, routingKey, false, properties, message.Body).ConfigureAwait(false);
                 return OperateResult.Success;
