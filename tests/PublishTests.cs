@@ -128,6 +128,16 @@ namespace RenneVik.CAP.Tests
             var headers = (await _fixture.WaitAsync("default:" + id)).Headers;
             Assert.Equal("Bearer token", headers["cap-msg-auth"]);
             Assert.Equal("42", headers["cap-msg-userid"]);
+
+            // An identity without a name identifier still publishes, with no user id.
+            accessor.HttpContext = new DefaultHttpContext { User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, "shop") }, "test")) };
+            accessor.HttpContext.Request.Headers.Authorization = "Bearer other";
+            await _publisher.PublishAsync("test.now", id + "-anonymous");
+            accessor.HttpContext = null;
+
+            headers = (await _fixture.WaitAsync("default:" + id + "-anonymous")).Headers;
+            Assert.Equal("Bearer other", headers["cap-msg-auth"]);
+            Assert.False(headers.ContainsKey("cap-msg-userid"));
         }
 
         [Fact]

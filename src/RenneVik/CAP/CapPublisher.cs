@@ -330,7 +330,7 @@ public class CapPublisher : ICapPublisher, DotNetCore.CAP.ICapPublisher
             var identity = httpContext.User.Identity as ClaimsIdentity;
             if (identity != null)
             {
-                var uid = identity.FindFirst(ClaimTypes.NameIdentifier).Value.ToLong();
+                var uid = identity.FindFirst(ClaimTypes.NameIdentifier)?.Value.ToLong() ?? 0;
                 // Only positive user ids are written. When a request is authenticated, its values
                 // override any auth or user id headers the caller passed.
                 if (uid > 0)
