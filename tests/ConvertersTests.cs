@@ -23,6 +23,7 @@ namespace RenneVik.CAP.Tests
             Assert.Equal(new DateTime(2024, 5, 6, 7, 8, 9), JsonSerializer.Deserialize<DateTime>("\"2024-05-06T07:08:09\"", Options));
             Assert.Equal(DateTimeOffset.FromUnixTimeSeconds(1700000000).ToLocalTime().DateTime, JsonSerializer.Deserialize<DateTime>("\"1700000000\"", Options));
             Assert.Equal(DateTimeOffset.FromUnixTimeMilliseconds(1700000000123).ToLocalTime().DateTime, JsonSerializer.Deserialize<DateTime>("\"1700000000123\"", Options));
+            Assert.Equal(DateTimeOffset.FromUnixTimeSeconds(1700000000).ToLocalTime().DateTime, JsonSerializer.Deserialize<DateTime>("1700000000", Options));
             Assert.Equal(SqlDateTime.MaxValue.Value, JsonSerializer.Deserialize<DateTime>("\"06/05/2024\"", Options));
         }
 
@@ -30,6 +31,7 @@ namespace RenneVik.CAP.Tests
         public void NumberIsReadAsTextAndNumericTextIsWrittenAsNumber()
         {
             Assert.Equal("42", JsonSerializer.Deserialize<string>("42", Options));
+            Assert.Equal("1234567890123456789", JsonSerializer.Deserialize<string>("1234567890123456789", Options));
             Assert.Equal("42", JsonSerializer.Serialize("42", Options));
             Assert.Equal("\"abc\"", JsonSerializer.Serialize("abc", Options));
         }

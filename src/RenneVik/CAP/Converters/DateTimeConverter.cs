@@ -13,8 +13,9 @@ namespace RenneVik.CAP.Converters
 
         public override DateTime Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
         {
-            // JSON null reads as the SQL Server minimum date, which Write turns back into null.
-            return reader.TokenType == JsonTokenType.Null ? SqlDateTime.MinValue.Value : ConvertToDateTime(reader.GetString());
+            // JSON null reads as the SQL Server minimum date, which Write turns back into null; a
+            // number token is read as the same unix timestamp as its text.
+            return reader.TokenType == JsonTokenType.Null ? SqlDateTime.MinValue.Value : ConvertToDateTime(reader.TokenType == JsonTokenType.Number ? reader.GetInt64().ToString(CultureInfo.InvariantCulture) : reader.GetString());
         }
 
         public override void Write(Utf8JsonWriter writer, DateTime value, JsonSerializerOptions options)

@@ -1,4 +1,6 @@
 using System;
+using System.Buffers;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -8,11 +10,10 @@ namespace RenneVik.CAP.Converters
     {
         public override string Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
         {
-            // Numbers go through double, so integers beyond about 15 to 17 significant digits lose
-            // precision, and the current culture formats the text.
+            // Numbers keep their JSON text as written, so long identifiers keep every digit.
             return reader.TokenType switch
             {
-                JsonTokenType.Number => reader.GetDouble().ToString(),
+                JsonTokenType.Number => Encoding.UTF8.GetString(reader.HasValueSequence ? reader.ValueSequence.ToArray() : reader.ValueSpan),
                 JsonTokenType.Null => string.Empty,
                 _ => reader.GetString(),
             };
