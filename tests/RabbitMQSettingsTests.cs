@@ -8,11 +8,11 @@ namespace RenneVik.CAP.Tests
         [Fact]
         public void AmqpAddressIsReadInAndWrittenBack()
         {
-            var settings = new RabbitMQSettings { Uri = "amqp://shop:s3cret@rabbit.test:5673/orders?ExchangeName=cap.shop&ttl=60000&mode=lazy&type=quorum" };
+            var settings = new RabbitMQSettings { Uri = "amqp://shop:s%40cret@rabbit.test:5673/orders?ExchangeName=cap.shop&ttl=60000&mode=lazy&type=quorum" };
 
-            Assert.Equal(("shop", "s3cret", "rabbit.test", 5673, "/orders"), (settings.UserName, settings.Password, settings.HostName, settings.Port, settings.VirtualHost));
+            Assert.Equal(("shop", "s@cret", "rabbit.test", 5673, "orders"), (settings.UserName, settings.Password, settings.HostName, settings.Port, settings.VirtualHost));
             Assert.Equal(("cap.shop", 60000, "lazy", "quorum"), (settings.ExchangeName, settings.QueueArguments.MessageTTL, settings.QueueArguments.QueueMode, settings.QueueArguments.QueueType));
-            Assert.Equal("amqp://shop:s3cret@rabbit.test:5673/orders?ExchangeName=cap.shop&ttl=60000&mode=lazy&type=quorum", settings.Uri);
+            Assert.Equal("amqp://shop:s%40cret@rabbit.test:5673/orders?ExchangeName=cap.shop&ttl=60000&mode=lazy&type=quorum", settings.Uri);
         }
 
         [Fact]

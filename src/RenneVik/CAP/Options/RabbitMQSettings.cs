@@ -19,13 +19,13 @@ namespace RenneVik.CAP.Options
 
         /// <summary>
         /// Only amqp addresses supply credentials; host, port, virtual host and query options are
-        /// taken from any address that parses.
+        /// taken from any absolute address that parses.
         /// </summary>
         private void Set(string url)
         {
             if (!string.IsNullOrWhiteSpace(url))
             {
-                if (System.Uri.TryCreate(url, UriKind.RelativeOrAbsolute, out System.Uri uri))
+                if (System.Uri.TryCreate(url, UriKind.Absolute, out System.Uri uri))
                 {
                     // Credentials keep any values already set when the scheme is not amqp or the
                     // address has no user info.
@@ -35,17 +35,17 @@ namespace RenneVik.CAP.Options
                         {
                             if (uri.UserInfo.Contains(":"))
                             {
-                                // Empty parts are dropped, so "user:" yields a single entry and an
-                                // empty password.
-                                var arr = uri.UserInfo.Trim().Split(new char[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
+                                // Empty parts are kept, so "user:" gives an empty password and ":pw" an
+                                // empty user name; both are percent-decoded.
+                                var arr = uri.UserInfo.Trim().Split(new char[] { ':' }, StringSplitOptions.None);
                                 if (arr.Length > 1)
                                 {
-                                    UserName = arr[0].Trim();
-                                    Password = arr[1].Trim();
+                                    UserName = System.Uri.UnescapeDataString(arr[0].Trim());
+                                    Password = System.Uri.UnescapeDataString(arr[1].Trim());
                                 }
                                 else
                                 {
-                                    UserName = arr[0].Trim();
+                                    UserName = System.Uri.UnescapeDataString(arr[0].Trim());
                                     Password = string.Empty;
                                 }
                             }
@@ -53,8 +53,8 @@ namespace RenneVik.CAP.Options
                             {
                                 // With no colon, the whole user info becomes both user name and
                                 // password.
-                                UserName = uri.UserInfo.Trim();
-                                Password = uri.UserInfo.Trim();
+                                UserName = System.Uri.UnescapeDataString(uri.UserInfo.Trim());
+                                Password = System.Uri.UnescapeDataString(uri.UserInfo.Trim());
                             }
                         }
                     }
@@ -80,11 +80,11 @@ namespace RenneVik.CAP.Options
                     }
                     if (string.IsNullOrWhiteSpace(VirtualHost) || VirtualHost == "/")
                     {
-                        if (!string.IsNullOrWhiteSpace(uri.AbsolutePath))
+                        if (!string.IsNullOrWhiteSpace(uri.AbsolutePath.TrimStart('/')))
                         {
-                            // AbsolutePath keeps its leading slash, e.g. "/orders"; the getter
-                            // trims it again.
-                            VirtualHost = uri.AbsolutePath;
+                            // The path without its leading slash, percent-decoded, names the
+                            // virtual host: "/orders" is "orders" and "/%2f" is "/".
+                            VirtualHost = System.Uri.UnescapeDataString(uri.AbsolutePath.TrimStart('/'));
                         }
                     }
                     var data = uri.QueryString();
@@ -125,7 +125,7 @@ namespace RenneVik.CAP.Options
         private string Get()
         {
             var url = "amqp://{0}:{1}@{2}:{3}/{4}?ExchangeName={5}&ttl={6}&mode={7}&type={8}";
-            return string.Format(url, UserName, Password, HostName, Port > 0 ? Port : 5672, VirtualHost.TrimStart('/'), ExchangeName, QueueArguments.MessageTTL, QueueArguments.QueueMode, QueueArguments.QueueType);
+            return string.Format(url, System.Uri.EscapeDataString(UserName), System.Uri.EscapeDataString(Password), HostName, Port > 0 ? Port : 5672, VirtualHost.TrimStart('/'), ExchangeName, QueueArguments.MessageTTL, QueueArguments.QueueMode, QueueArguments.QueueType);
         }
     }
 }
