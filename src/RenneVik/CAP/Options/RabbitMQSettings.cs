@@ -35,9 +35,9 @@ namespace RenneVik.CAP.Options
                         {
                             if (uri.UserInfo.Contains(":"))
                             {
-                                // Empty parts are kept, so "user:" gives an empty password and ":pw" an
-                                // empty user name; both are percent-decoded.
-                                var arr = uri.UserInfo.Trim().Split(new char[] { ':' }, StringSplitOptions.None);
+                                // Empty parts are dropped, so "user:" yields a single entry and an
+                                // empty password.
+                                var arr = uri.UserInfo.Trim().Split(new char[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
                                 if (arr.Length > 1)
                                 {
                                     UserName = System.Uri.UnescapeDataString(arr[0].Trim());
