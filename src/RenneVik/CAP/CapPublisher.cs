@@ -15,7 +15,6 @@ using DotNetCore.CAP.Transport;
 using DotNetCore.CAP.Persistence;
 using DotNetCore.CAP.Serialization;
 using DotNetCore.CAP.Internal;
-using AnyType = System.Object;
 
 
 namespace RenneVik.CAP;
@@ -353,9 +352,9 @@ public class CapPublisher : ICapPublisher, DotNetCore.CAP.ICapPublisher
             // Inside a subscriber context that holds a correlation id, the chain continues and the
             // sequence goes up by one, so 2 becomes 3. Otherwise the message starts its own chain,
             // with its own message id and sequence 0.
-            ISubscribeContext sct = App.GetService<ISubscribeContext>();
-            var correlationId = sct?.GetCorrelationId();
-            var correlationSequence = sct?.GetCorrelationSequence() ?? 0;
+            ISubscribeContext subscribeContext = App.GetService<ISubscribeContext>();
+            var correlationId = subscribeContext?.GetCorrelationId();
+            var correlationSequence = subscribeContext?.GetCorrelationSequence() ?? 0;
             if (!string.IsNullOrWhiteSpace(correlationId))
             {
                 correlationSequence++;
@@ -398,7 +397,7 @@ public class CapPublisher : ICapPublisher, DotNetCore.CAP.ICapPublisher
             // transaction. They get a fresh in-memory envelope and go straight to the dispatcher.
             if (!string.IsNullOrWhiteSpace(message.GetQueue()))
             {
-                var mediuMessage = new MediumMessage
+                var mediumMessage = new MediumMessage
                 {
                     DbId = _snowflakeId.NextId().ToString(),
                     Origin = message,
@@ -406,15 +405,15 @@ public class CapPublisher : ICapPublisher, DotNetCore.CAP.ICapPublisher
                     ExpiresAt = null,
                     Retries = 0
                 };
-                if (mediuMessage != null && mediuMessage.DbId.ToLong() > 0)
+                if (mediumMessage != null && mediumMessage.DbId.ToLong() > 0)
                 {
                     TracingAfter(tracingTimestamp, message);
                     if (delayTime != null && delayTime.Value > TimeSpan.Zero)
                     {
-                        await _dispatcher.EnqueueToScheduler(mediuMessage, publishTime).ConfigureAwait(false);
+                        await _dispatcher.EnqueueToScheduler(mediumMessage, publishTime).ConfigureAwait(false);
                         return;
                     }
-                    await _dispatcher.EnqueueToPublish(mediuMessage).ConfigureAwait(false);
+                    await _dispatcher.EnqueueToPublish(mediumMessage).ConfigureAwait(false);
                 }
             }
             else
@@ -423,17 +422,17 @@ public class CapPublisher : ICapPublisher, DotNetCore.CAP.ICapPublisher
                 // after the store returns a positive id.
                 if (Transaction?.DbTransaction == null)
                 {
-                    MediumMessage? mediuMessage = await _storage.StoreMessageAsync(name, message).ConfigureAwait(false);
+                    MediumMessage? mediumMessage = await _storage.StoreMessageAsync(name, message).ConfigureAwait(false);
 
-                    if (mediuMessage != null && mediuMessage.DbId.ToLong() > 0)
+                    if (mediumMessage != null && mediumMessage.DbId.ToLong() > 0)
                     {
                         TracingAfter(tracingTimestamp, message);
                         if (delayTime != null)
                         {
-                            await _dispatcher.EnqueueToScheduler(mediuMessage, publishTime).ConfigureAwait(false);
+                            await _dispatcher.EnqueueToScheduler(mediumMessage, publishTime).ConfigureAwait(false);
                             return;
                         }
-                        await _dispatcher.EnqueueToPublish(mediuMessage).ConfigureAwait(false);
+                        await _dispatcher.EnqueueToPublish(mediumMessage).ConfigureAwait(false);
                     }
                 }
                 else
@@ -442,12 +441,12 @@ public class CapPublisher : ICapPublisher, DotNetCore.CAP.ICapPublisher
                     // dispatched by the transaction, and is committed here only when AutoCommit is
                     // set.
                     var transaction = (CapTransactionBase)Transaction;
-                    MediumMessage? mediuMessage = await _storage.StoreMessageAsync(name, message, transaction.DbTransaction).ConfigureAwait(false);
+                    MediumMessage? mediumMessage = await _storage.StoreMessageAsync(name, message, transaction.DbTransaction).ConfigureAwait(false);
 
-                    if (mediuMessage != null && mediuMessage.DbId.ToLong() > 0)
+                    if (mediumMessage != null && mediumMessage.DbId.ToLong() > 0)
                     {
                         TracingAfter(tracingTimestamp, message);
-                        transaction.AddToSent(mediuMessage);
+                        transaction.AddToSent(mediumMessage);
                     }
                     if (transaction.AutoCommit)
                     {
@@ -558,5 +557,5 @@ public class CapPublisher : ICapPublisher, DotNetCore.CAP.ICapPublisher
     /// One listener is shared by all publisher instances. Diagnostic subscribers must listen under
     /// this exact name.
     /// </summary>
-    protected static readonly DiagnosticListener s_diagnosticListener = new DiagnosticListener("CapDiagnosticListener");
+    protected static readonly DiagnosticListener s_diagnosticListener = new DiagnosticListener(CapDiagnosticListenerNames.DiagnosticListenerName);
 }
