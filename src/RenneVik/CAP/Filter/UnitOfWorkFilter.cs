@@ -38,17 +38,17 @@ namespace RenneVik.CAP.Filter
             // pass straight through.
             if (HasUnitOfWork(context.ConsumerDescriptor.MethodInfo))
             {
-                var dispacher = _serviceProvider.GetService<IDispatcher>();
+                var dispatcher = _serviceProvider.GetService<IDispatcher>();
                 var capPublisher = _serviceProvider.GetService<ICapPublisher>();
                 // The filter holds the transactions in fields, so Executing, Executed and
                 // Exception must run on the same instance for one message.
                 _transaction = new SqlTransaction(_serviceProvider);
-                if (_transaction is not null && dispacher is not null && capPublisher is not null)
+                if (_transaction is not null && dispatcher is not null && capPublisher is not null)
                 {
                     await _transaction.BeginTransactionAsync();
                     // Binding the CAP transaction to the publisher makes messages published inside
                     // the handler commit or roll back with the database work.
-                    _capTransaction = new SqlSugarTransaction(dispacher, _transaction);
+                    _capTransaction = new SqlSugarTransaction(dispatcher, _transaction);
                     capPublisher.Transaction = _capTransaction;
                 }
                 else
@@ -58,8 +58,6 @@ namespace RenneVik.CAP.Filter
                     await _transaction.BeginTransactionAsync();
                 }
                 _logger.LogWarning("[Database Transaction] Starting a new transaction.");
-                dispacher = null;
-                capPublisher = null;
             }
             await base.OnSubscribeExecutingAsync(context);
         }
