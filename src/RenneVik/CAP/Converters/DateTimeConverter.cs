@@ -15,14 +15,14 @@ namespace RenneVik.CAP.Converters
         {
             // JSON null reads as the SQL Server minimum date, which Write turns back into null; a
             // number token is read as the same unix timestamp as its text.
-            return reader.TokenType == JsonTokenType.Null ? SqlDateTime.MinValue.Value : ConvertToDateTime(reader.TokenType == JsonTokenType.Number ? reader.GetInt64().ToString(CultureInfo.InvariantCulture) : reader.GetString());
+            return reader.TokenType == JsonTokenType.Null ? SqlMinDate : ConvertToDateTime(reader.TokenType == JsonTokenType.Number ? reader.GetInt64().ToString(CultureInfo.InvariantCulture) : reader.GetString());
         }
 
         public override void Write(Utf8JsonWriter writer, DateTime value, JsonSerializerOptions options)
         {
             // Dates at or before the SQL minimum are written as null, so default(DateTime)
             // round-trips as null.
-            if (value <= SqlDateTime.MinValue.Value)
+            if (value <= SqlMinDate)
             {
                 writer.WriteNullValue(); // 写入 null 而不是 SqlDateTime.MinValue
             }
@@ -34,7 +34,7 @@ namespace RenneVik.CAP.Converters
 
         private DateTime ConvertToDateTime(string value)
         {
-            var str = value?.ToString() ?? string.Empty;
+            var str = value ?? string.Empty;
             if (string.IsNullOrWhiteSpace(str))
             {
                 // Empty text becomes the SQL maximum date, not the minimum, so it does not write
