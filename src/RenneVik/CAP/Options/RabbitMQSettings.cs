@@ -95,7 +95,7 @@ namespace RenneVik.CAP.Options
                         {
                             // Only replaces an exchange name that is empty or still
                             // "cap.default.router".
-                            if (string.IsNullOrWhiteSpace(ExchangeName) || ExchangeName == "cap.default.router")
+                            if (string.IsNullOrWhiteSpace(ExchangeName) || ExchangeName == DefaultExchangeName)
                             {
                                 ExchangeName = value;
                             }
